@@ -57,7 +57,6 @@ namespace Countersoft.Gemini.Commons.Entity
         public int Id { get; set; }
         public string Name { get; set; }
     }
-
 }
 
 namespace Countersoft.Foundation.Commons.Extensions
