@@ -11,6 +11,7 @@ using Countersoft.Gemini.Commons.Dto;
 using Countersoft.Gemini.Commons.Entity;
 using Countersoft.Foundation.Commons.Extensions;
 using System.IO;
+using static System.IO.File;
 using System.Reflection;
 using Countersoft.Gemini.Infrastructure;
 
@@ -102,9 +103,9 @@ namespace Migration
             FileInfo tableProcedureFile = new FileInfo(libraryFolder + "/sql/createTableProcedure.sql");
             FileInfo insertProcedureFile = new FileInfo(libraryFolder + "/sql/createInsertProcedure.sql");
             var selectedVersionPath = (ConnectionDetails.version == 2) ? new FileInfo(libraryFolder + "/sql/exportDataGemini2.sql") : new FileInfo(libraryFolder + "/sql/exportDataGemini4.sql");
-            var str = tableProcedureFile.OpenText().ReadToEnd() + " "
-                + insertProcedureFile.OpenText().ReadToEnd() + " "
-                + selectedVersionPath.OpenText().ReadToEnd()
+            var str = ReadAllText(tableProcedureFile.FullName) + " "
+                + ReadAllText(insertProcedureFile.FullName) + " "
+                + ReadAllText(selectedVersionPath.FullName)
                 .Replace("@@@projectList@@@", string.Join(",", data.Projects))
                 .Replace("@@@databaseName@@@", ConnectionDetails.databaseName);
 
@@ -288,16 +289,16 @@ namespace Migration
 
             var selectedVersionPath = (ConnectionDetails.version == 2) ? new FileInfo(libraryFolder + "/sql/importDataGemini2.sql") : new FileInfo(libraryFolder + "/sql/importDataGemini4.sql");
 
-            var str = tableProcedureFile.OpenText().ReadToEnd() + " "
-                + insertProcedureFile.OpenText().ReadToEnd() + " "
-                + dropTmpExportTablesFile.OpenText().ReadToEnd() + " "
-                + runStatementsFromGeminiBackupFile.OpenText().ReadToEnd() + " "
-                + createIdMappingTableFile.OpenText().ReadToEnd() + " "
-                + mapForeignKeysFromSameTableFile.OpenText().ReadToEnd() + " "
-                + mapIssueHistoryFile.OpenText().ReadToEnd() + " "
-                + mapTestingCasesFile.OpenText().ReadToEnd() + " "
-                + mapTestingPlansFile.OpenText().ReadToEnd() + " "
-                + selectedVersionPath.OpenText().ReadToEnd()
+            var str = ReadAllText(tableProcedureFile.FullName) + " "
+                + ReadAllText(insertProcedureFile.FullName) + " "
+                + ReadAllText(dropTmpExportTablesFile.FullName) + " "
+                + ReadAllText(runStatementsFromGeminiBackupFile.FullName) + " "
+                + ReadAllText(createIdMappingTableFile.FullName) + " "
+                + ReadAllText(mapForeignKeysFromSameTableFile.FullName) + " "
+                + ReadAllText(mapIssueHistoryFile.FullName) + " "
+                + ReadAllText(mapTestingCasesFile.FullName) + " "
+                + ReadAllText(mapTestingPlansFile.FullName) + " "
+                + ReadAllText(selectedVersionPath.FullName)
                 .Replace("@@@templateId@@@", data.Template.ToString())
                 .Replace("@@@sourceDatabase@@@", ConnectionDetails.databaseName);
 
