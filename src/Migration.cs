@@ -206,8 +206,7 @@ namespace Migration
                                         {
                                             if (sqlCommand == null)
                                             {
-                                                var firstQuer = query;
-                                                sqlCommand = new SqlCommand(firstQuer, destinationConnection);
+                                                sqlCommand = new SqlCommand(query, destinationConnection);
                                                 sqlCommand.CommandTimeout = SqlTimeOutInSeconds;
                                                 sqlCommand.Transaction = transaction;
                                             }
