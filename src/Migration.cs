@@ -186,12 +186,12 @@ namespace Migration
 
                     try
                     {
-                        SqlCommand sourceCommanad = new SqlCommand("SELECT data from gemini_backup order by id asc", sourceConnection);
-                        sourceCommanad.CommandTimeout = SqlTimeOutInSeconds;
+                        SqlCommand sourceCommand = new SqlCommand("SELECT data from gemini_backup order by id asc", sourceConnection);
+                        sourceCommand.CommandTimeout = SqlTimeOutInSeconds;
 
                         SqlCommand sqlCommand = null;
 
-                        using (SqlDataReader sqlDataReader = sourceCommanad.ExecuteReader())
+                        using (SqlDataReader sqlDataReader = sourceCommand.ExecuteReader())
                         {
                             var firstQuery = true;
                             while (sqlDataReader.Read())
